@@ -1,0 +1,17 @@
+# Desktop widget: the junk size, Clean, and Open for the main window. It takes no mutex: that is the main window's.
+$ErrorActionPreference = 'Stop'
+Add-Type -AssemblyName PresentationFramework
+. (Join-Path $PSScriptRoot 'CleanerCore.ps1')
+
+$context = New-Object System.Windows.Markup.ParserContext
+$context.BaseUri = New-Object Uri ($PSScriptRoot + '\')
+$window = [Windows.Markup.XamlReader]::Parse([IO.File]::ReadAllText((Join-Path $PSScriptRoot 'Widget.xaml')), $context)
+$size = $window.FindName('SizeText')
+$clean = $window.FindName('CleanButton')
+$open = $window.FindName('OpenButton')
+
+$size.Text = "Junk: $(Format-MB (Measure-Junk).Bytes)"
+$clean.Add_Click({ $size.Text = "Freed $(Format-MB (Clear-Junk))" })
+# The launcher with no argument opens the main window, or focuses it when it is open.
+$open.Add_Click({ Start-Process -FilePath $env:PCCLEANER_EXE })
+$window.ShowDialog() | Out-Null
