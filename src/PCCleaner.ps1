@@ -3,9 +3,7 @@ $ErrorActionPreference = 'Stop'
 Add-Type -AssemblyName PresentationFramework
 . (Join-Path $PSScriptRoot 'CleanerCore.ps1')
 
-$context = New-Object System.Windows.Markup.ParserContext
-$context.BaseUri = New-Object Uri ($PSScriptRoot + '\')
-$window = [Windows.Markup.XamlReader]::Parse([IO.File]::ReadAllText((Join-Path $PSScriptRoot 'MainWindow.xaml')), $context)
+$window = Read-Window 'MainWindow.xaml'
 $status = $window.FindName('StatusText')
 $clean = $window.FindName('CleanButton')
 
