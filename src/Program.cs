@@ -68,12 +68,12 @@ internal static class Program
                     // A missing resource leaves s null, and the exception here ends in the error
                     // box below.
                     s.CopyTo(ms);
-                    byte[] same = ms.ToArray();
+                    byte[] embedded = ms.ToArray();
                     string target = Path.Combine(dir, name);
                     // Files are rewritten only when missing or different, so unchanged files on
                     // disk are left alone.
-                    if (!File.Exists(target) || !Same(File.ReadAllBytes(target), same))
-                        File.WriteAllBytes(target, same);
+                    if (!File.Exists(target) || !Same(File.ReadAllBytes(target), embedded))
+                        File.WriteAllBytes(target, embedded);
                 }
             }
 
