@@ -160,8 +160,7 @@ internal static class Program
             g.DrawString("Yevora Clean", nameFont, Brushes.White, new RectangleF(0, top + size + 8 * scale, w, 40 * scale), center);
             using (SolidBrush m = new SolidBrush(muted))
             {
-                string dotsText = "Starting" + new string('.', dots);
-                g.DrawString(dotsText, smallFont, m, new RectangleF(0, top + size + 46 * scale, w, 22 * scale), center);
+                g.DrawString("Starting" + new string('.', dots), smallFont, m, new RectangleF(0, top + size + 46 * scale, w, 22 * scale), center);
                 g.DrawString("Made by Valretec Tech", smallFont, m, new RectangleF(0, h - 30 * scale, w, 22 * scale), center);
             }
         };
