@@ -145,7 +145,7 @@ internal static class Program
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             int w = f.ClientSize.Width, h = f.ClientSize.Height;
             using (System.Drawing.Drawing2D.LinearGradientBrush lg = new System.Drawing.Drawing2D.LinearGradientBrush(
-                new Rectangle(0, 0, w, h), Color.FromArgb(14, 91, 69), Color.FromArgb(8, 50, 38), 60f))
+                new Rectangle(0, 0, w, h), Color.FromArgb(14, 91, 69), f.BackColor, 60f))
                 g.FillRectangle(lg, 0, 0, w, h);
             using (Pen border = new Pen(Color.FromArgb(60, 255, 255, 255)))
                 g.DrawRectangle(border, 0, 0, w - 1, h - 1);
