@@ -26,10 +26,10 @@ function Clear-Junk {
 }
 
 # Loads a loose-XAML window from this folder, which is its BaseUri so that app.ico and app-bg.jpg resolve.
-function Read-Window([string]$Xaml) {
+function Read-Window([string]$XamlFile) {
     $context = New-Object System.Windows.Markup.ParserContext
     $context.BaseUri = New-Object Uri ($PSScriptRoot + '\')
-    [Windows.Markup.XamlReader]::Parse([IO.File]::ReadAllText((Join-Path $PSScriptRoot $Xaml)), $context)
+    [Windows.Markup.XamlReader]::Parse([IO.File]::ReadAllText((Join-Path $PSScriptRoot $XamlFile)), $context)
 }
 
 function Format-MB([long]$Bytes) { '{0:N1} MB' -f ($Bytes / 1MB) }
