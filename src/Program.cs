@@ -94,7 +94,7 @@ internal static class Program
             // and the splash.
             if (launchGuard != null)
             {
-                try { ShowSplash(child); }   // stands up to 30s for the app
+                try { ShowSplash(child); }   // waits up to 30 s for the app
                 catch
                 {
                     // fall back to mutex-only if the splash can't show
