@@ -131,7 +131,7 @@ internal static class Program
         f.TopMost = true;
         f.BackColor = Color.FromArgb(8, 50, 38);
         // At 144 DPI scale is 1.5, so the window becomes 570 × 345.
-        float scale; using (Graphics dpi = f.CreateGraphics()) scale = dpi.DpiX / 96f;
+        float scale; using (Graphics graphics = f.CreateGraphics()) scale = graphics.DpiX / 96f;
         f.ClientSize = new Size((int)(380 * scale), (int)(230 * scale));
 
         Color muted = Color.FromArgb(190, 214, 201);
